@@ -42,6 +42,12 @@ namespace JalnoZo
             void GetDisplayName(uint n, [MarshalAs(UnmanagedType.LPWStr)] out string s);
         }
 
+        /// <summary>
+        /// The Shell's file-open dialog; the runtime creates the COM object behind IFileOpenDialog.
+        /// </summary>
+        [ComImport, Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+        private class FileOpenDialogRCW { }
+
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern int SHCreateItemFromParsingName(
             string p, IntPtr bc, ref Guid id,

@@ -601,7 +601,7 @@ namespace JalnoZo
 
             // Sent is recorded and the move is made inside the using block, while the stream still
             // holds the file, before anything else can change it.
-            if (a.Result == ApiResult.Sent)
+            if (a.Result == ApiResult.Ok)
             {
               st.Sent[low] = key;
               st.Tries.Remove(low);
@@ -617,7 +617,7 @@ namespace JalnoZo
         // A move that returns null with the file gone is logged as deleted and counted as sent. If
         // the file is still there, CantMove is returned and the Sent entry stays, so a later pass
         // moves it without uploading it again.
-        if (a.Result == ApiResult.Sent)
+        if (a.Result == ApiResult.Ok)
         {
           last = null;
           sameReason.Clear();
