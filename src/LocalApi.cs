@@ -154,10 +154,10 @@ namespace JalnoZo
 					{
 						if (cancel != null && cancel()) throw new OperationCanceledException();
 						if (file != null) canAbort = false;
-						done = true;
 					}
 					if (progress != null) progress(100);
 					rq.Write(tail, 0, tail.Length);
+					done = true;
 				}
 
 				using (var resp = (HttpWebResponse)req.GetResponse())

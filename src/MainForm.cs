@@ -325,7 +325,7 @@ namespace JalnoZo {
             string text = v != null ? v.Detail : "";
             // An empty folder list replaces any detail text with the hint to add a folder.
             if (folders.Items.Count == 0) text = "Няма добавени папки. Натиснете \"Добави\", изберете папка на компютъра и въведете токена на папката в TORDENO.";
-            bool problem = v != null && (v.Red || !v.Paused);
+            bool problem = v != null && v.Red;
             bool holdup = !problem && v != null && v.Paused;
             // With no folder selected both flags are false, so the teal-on-calm scheme is used.
             detail.ForeColor = problem ? Red : holdup ? AmberText : Teal;

@@ -279,7 +279,7 @@ namespace JalnoZo
                 // "stay" is cleared before "exit" is raised, so one left set by an earlier failed
                 // attempt cannot send the old copy straight back to listening.
                 stay.Reset();
-                Signals.Exit().Set();
+                using (EventWaitHandle exit = Signals.Exit()) exit.Set();
 
                 // A test waits up to 200 s. An interactive run waits 2.5 s and then shows a
                 // WaitForm that polls the mutex for up to 200 s, where OK means it was taken.

@@ -99,5 +99,27 @@ namespace JalnoZo.Tests
                 f.HideAll();
             }
         }
+
+        [Fact]
+        public void DetailStripTurnsRedOnlyOnceTheFolderShowsRed()
+        {
+            var s = new Scratch("http://127.0.0.1:1/");
+            string dir = Scratch.Dir();
+            var c = s.Folder(dir);
+            Scratch.Pdf(dir, "a.pdf");
+            s.Settle();
+            using (var f = new MainForm(s.Store, s.Log, s.Api, s.Worker, new Updater(s.Store, s.Log, s.Worker)))
+            {
+                f.Show();
+                Label detail = Scratch.Find<Label>(f, s.Worker.View(c.Id).Detail);
+                Assert.False(s.Worker.View(c.Id).Red);
+                Assert.Equal(Look.Teal, detail.ForeColor);
+                s.Time += Worker.Patience;
+                s.Worker.RunPass(false);
+                Scratch.Until(() => detail.ForeColor == Look.Red);
+                Assert.Equal(Look.Red, detail.ForeColor);
+                f.HideAll();
+            }
+        }
     }
 }
