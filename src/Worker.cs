@@ -623,10 +623,9 @@ namespace JalnoZo
           sameReason.Clear();
           v.Waiting--;
           again = true;
-          string result = movedAs;
-          bool goneSent1 = result == null && Gone(f);
-          log.Add(c.Label(), f.Name, "Изпратен" + (goneSent1 ? ". Файлът е изтрит от папката, докато се е изпращал." : result != null && result != f.Name ? ", преместен като " + result : ""));
-          if (result == null && !goneSent1) return CantMove(f);
+          bool gone = movedAs == null && Gone(f);
+          log.Add(c.Label(), f.Name, "Изпратен" + (gone ? ". Файлът е изтрит от папката, докато се е изпращал." : movedAs != null && movedAs != f.Name ? ", преместен като " + movedAs : ""));
+          if (movedAs == null && !gone) return CantMove(f);
           st.Sent.Remove(low);
           store.SaveState();
         }
@@ -705,9 +704,9 @@ namespace JalnoZo
               v.Waiting--;
               // Same handling as a plain send: a null move with the file gone counts as done, and
               // a file that could not be moved stays in Sent for a later pass.
-              string result1 = Move(f, sent);
-              log.Add(c.Label(), f.Name, "Изпратен" + (result1 != null && result1 != f.Name ? ", преместен като " + result1 : "") + ". " + detail);
-              if (result1 == null && !Gone(f)) return CantMove(f);
+              string result = Move(f, sent);
+              log.Add(c.Label(), f.Name, "Изпратен" + (result != null && result != f.Name ? ", преместен като " + result : "") + ". " + detail);
+              if (result == null && !Gone(f)) return CantMove(f);
               st.Sent.Remove(low);
               store.SaveState();
             }
@@ -792,10 +791,10 @@ namespace JalnoZo
         if (same < Stable) { soon = true; continue; }
 
         // A file that failed is asked again only after its own wait, unless the check is manual.
-        TryInfo pocket;
+        TryInfo tried;
         // Try sets Next, so a refused or broken file waits 2 minutes after its first failure and
         // 10 after later ones.
-        if (st.Tries.TryGetValue(Low(f), out pocket) && pocket.Key == key && pocket.Next > Now() && !manual) continue;
+        if (st.Tries.TryGetValue(Low(f), out tried) && tried.Key == key && tried.Next > Now() && !manual) continue;
 
         bool head, tail;
         // Inspect throws when another program holds the file without sharing read, and the file is
