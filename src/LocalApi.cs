@@ -130,7 +130,7 @@ namespace JalnoZo
 					if (file != null)
 					{
 						var buf = new byte[64 * 1024];
-						long done2 = 0;
+						long sent = 0;
 						int n;
 						var lastPct = -1;
 						while ((n = file.Read(buf, 0, buf.Length)) > 0)
@@ -139,11 +139,11 @@ namespace JalnoZo
 							// catch with done still false, giving NotSent with Aborted.
 							if (cancel != null && cancel()) throw new OperationCanceledException();
 							rq.Write(buf, 0, n);
-							done2 += n;
+							sent += n;
 							// For example, 5 MB sent of a 10 MB file gives 50. Math.Max avoids
 							// division by zero for an empty file. Values stay below 100 until the
 							// body is done and are reported only when they change.
-							var pct = (int)(done2 * 100 / Math.Max(1, file.Length));
+							var pct = (int)(sent * 100 / Math.Max(1, file.Length));
 							if (progress != null && pct != lastPct && pct < 100) progress(lastPct = pct);
 						}
 					}

@@ -107,11 +107,11 @@ namespace JalnoZo
             // The confirm button starts disabled and follows the agree box through CheckedChanged.
             // No AcceptButton is set, so Enter cannot return OK before the agreement is ticked.
             ok.Enabled = false;
-            var can = Look.Button("Отказ", (s, e) => { DialogResult = DialogResult.Cancel; });
+            var cancel = Look.Button("Отказ", (s, e) => { DialogResult = DialogResult.Cancel; });
             agree.CheckedChanged += (s, e) => ok.Enabled = agree.Checked;
-            panel.Controls.Add(Look.RightBar(save, ok, can));
+            panel.Controls.Add(Look.RightBar(save, ok, cancel));
             Controls.Add(panel);
-            CancelButton = can;
+            CancelButton = cancel;
             ActiveControl = agree;
         }
     }
@@ -195,11 +195,11 @@ namespace JalnoZo
             // Test and Save cannot overlap.
             test = Look.Button("Провери връзката", async (s, e) => await Test());
             save = Look.Button("Запиши", async (s, e) => await Save());
-            var off = Look.Button("Отказ", (s, e) => { DialogResult = DialogResult.Cancel; });
-            Wide(panel, Look.RightBar(test, save, off));
+            var cancel = Look.Button("Отказ", (s, e) => { DialogResult = DialogResult.Cancel; });
+            Wide(panel, Look.RightBar(test, save, cancel));
             Controls.Add(panel);
             AcceptButton = save;
-            CancelButton = off;
+            CancelButton = cancel;
             path.Text = this.cfg.Path;
             title.Text = this.cfg.Title;
             // Editing starts in the token box; a new folder starts on the folder picker button.
@@ -298,10 +298,10 @@ namespace JalnoZo
             // Normalizes forms such as "C:\a\..\b" to "C:\b", so the duplicate and common-folder
             // checks compare like with like.
             p = System.IO.Path.GetFullPath(p);
-            string name0 = System.IO.Path.GetFileName(p);
+            string folderName = System.IO.Path.GetFileName(p);
             // The two subfolders that Save creates inside a watched folder cannot be watched
             // themselves.
-            if (name0 == "Изпратени" || name0 == "За проверка")
+            if (folderName == "Изпратени" || folderName == "За проверка")
             {
                 Say("Това е подпапка за вече обработени файлове. Изберете основната папка.", true);
                 return;
