@@ -143,7 +143,7 @@ namespace JalnoZo {
             t.Controls.Add(folders);
             // Opens the "За проверка" subfolder of the selected folder; Detail shows it only while
             // that folder has files to check.
-            openCheck = Look.Button("Отвори \"За проверка\"", (s, e) => Open(Selected(), "За проверка"));
+            openCheck = Look.Button("Отвори \"За проверка\"", (s, e) => Open(Selected(), AppInfo.CheckDir));
             openCheck.Anchor = AnchorStyles.Right;
             openCheck.Margin = Pad(6, 0, 10, 0);
             openCheck.Visible = false;

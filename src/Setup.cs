@@ -255,7 +255,7 @@ namespace JalnoZo
             {
                 k.SetValue("DisplayName", AppInfo.Name);
                 k.SetValue("DisplayVersion", BuildInfo.Version);
-                k.SetValue("Publisher", "Ralmelia ООД");
+                k.SetValue("Publisher", AppInfo.Publisher);
                 k.SetValue("DisplayIcon", AppInfo.InstalledExe);
                 k.SetValue("InstallLocation", AppInfo.InstallDir);
                 k.SetValue("UninstallString", "\"" + AppInfo.InstalledExe + "\" /uninstall");

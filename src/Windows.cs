@@ -270,7 +270,7 @@ namespace JalnoZo
                 case ApiResult.Unclear:
                     return "TORDENO не отговори както трябва. Опитайте пак след няколко минути. Ако продължава, влезте в TORDENO и проверете дали акаунтът е активен.";
             }
-            if (a.Code == 100) return "Токенът не е приет. Отворете папката в TORDENO, \"Специални разрешения за папката\" → \"Ъплоуд и API\", и проверете дали \"Статус\" е \"Активен\" и дали токенът е същият. Ако е сменен, въведете новия с \"Редактирай\".";
+            if (a.Code == 100) return Worker.TokenHelp;
             if (a.Code == 107) return "Акаунтът в TORDENO е блокиран. Обърнете се към собственика на акаунта.";
             return "TORDENO отказа връзката: " + a.Message;
         }
@@ -301,7 +301,7 @@ namespace JalnoZo
             string folderName = System.IO.Path.GetFileName(p);
             // The two subfolders that Save creates inside a watched folder cannot be watched
             // themselves.
-            if (folderName == "Изпратени" || folderName == "За проверка")
+            if (folderName == AppInfo.SentDir || folderName == AppInfo.CheckDir)
             {
                 Say("Това е подпапка за вече обработени файлове. Изберете основната папка.", true);
                 return;
@@ -348,8 +348,8 @@ namespace JalnoZo
                 {
                     // Creating both subfolders also shows whether the folder can be written to. A
                     // failure there falls into the catch below.
-                    Directory.CreateDirectory(System.IO.Path.Combine(p, "Изпратени"));
-                    Directory.CreateDirectory(System.IO.Path.Combine(p, "За проверка"));
+                    Directory.CreateDirectory(System.IO.Path.Combine(p, AppInfo.SentDir));
+                    Directory.CreateDirectory(System.IO.Path.Combine(p, AppInfo.CheckDir));
                     var existing = Worker.List(p);
                     if (existing.Count > 0)
                     {

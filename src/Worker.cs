@@ -454,8 +454,8 @@ namespace JalnoZo
       if (!Directory.Exists(c.Path))
         return Missing(c.Path);
 
-      string sent = Path.Combine(c.Path, "Изпратени");
-      string review = Path.Combine(c.Path, "За проверка");
+      string sent = Path.Combine(c.Path, AppInfo.SentDir);
+      string review = Path.Combine(c.Path, AppInfo.CheckDir);
       // The subfolders are made on each pass; a missing write right raises
       // UnauthorizedAccessException here, which RunPass turns into NoAccess.
       Directory.CreateDirectory(sent);
@@ -490,9 +490,7 @@ namespace JalnoZo
         FileInfo interrupted = files.FirstOrDefault(x => Low(x) == st.PendingName && FileKey(x) == st.PendingKey);
         // If the move fails, the pending record is kept and the next pass tries the move again.
         if (interrupted != null
-            && !ToCheck(c, st, interrupted, "Програмата е спряла, докато файлът се е изпращал, и не е сигурно дали документът е създаден. "
-                          + "Проверете в TORDENO дали документът е създаден. Ако го няма, върнете файла в основната папка и той ще се изпрати отново. "
-                          + "Ако го има, преместете файла в \"Изпратени\" или го изтрийте."))
+            && !ToCheck(c, st, interrupted, "Програмата е спряла, докато файлът се е изпращал, и не е сигурно дали документът е създаден. " + HowToCheck))
           return CantMove(interrupted);
         st.PendingName = st.PendingKey = "";
         store.SaveState();
@@ -929,7 +927,7 @@ namespace JalnoZo
     {
       // Returns false only when the file is still in place and could not be moved; a file that
       // vanished counts as handled.
-      string result = Move(f, Path.Combine(c.Path, "За проверка"));
+      string result = Move(f, Path.Combine(c.Path, AppInfo.CheckDir));
       if (result == null && !Gone(f)) return false;
       st.Tries.Remove(Low(f));
       store.SaveState();
@@ -980,8 +978,8 @@ namespace JalnoZo
       // Takes the new name from a " като " part that carries the timestamp Move adds, tries it
       // before the logged name, and looks first in the subfolder the text points to.
       Match m = Regex.Match(e.Text, " като (.+? \\d{4}-\\d\\d-\\d\\d \\d\\d\\.\\d\\d\\.\\d\\d(?: \\(\\d+\\))?(?:\\.[^. ]+)?)(?:\\. |$)");
-      string[] dirs = { "", "За проверка", "Изпратени" };
-      string first = e.Text.StartsWith("Изпратен") ? "Изпратени" : e.Text.StartsWith("Преместен") ? "За проверка" : "";
+      string[] dirs = { "", AppInfo.CheckDir, AppInfo.SentDir };
+      string first = e.Text.StartsWith("Изпратен") ? AppInfo.SentDir : e.Text.StartsWith("Преместен") ? AppInfo.CheckDir : "";
       try
       {
         foreach (string name in m.Success ? new[] { m.Groups[1].Value, e.File } : new[] { e.File })
@@ -1023,7 +1021,7 @@ namespace JalnoZo
     {
       try
       {
-        string review = Path.Combine(c.Path, "За проверка");
+        string review = Path.Combine(c.Path, AppInfo.CheckDir);
         // Any error while counting gives 0, so a failing check folder does not affect the folder's
         // status.
         return Directory.Exists(review) ? List(review).Count : 0;
