@@ -83,7 +83,7 @@ namespace JalnoZo {
         /// Rows follow the order controls are added below: button bar, folder list, detail strip,
         /// history header, history list, bottom bar.
         /// </summary>
-        readonly TableLayoutPanel t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, Padding = Pad(12) };
+        readonly TableLayoutPanel layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, Padding = Pad(12) };
         /// <summary>
         /// Refill compares the tray icon to these fields by reference, so the three icons are
         /// created once and reused.
@@ -108,14 +108,14 @@ namespace JalnoZo {
             MinimumSize = Sz(720, 460);
             StartPosition = FormStartPosition.CenterScreen;
             Icon = good;
-            t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            t.RowStyles.Add(new RowStyle(SizeType.Percent, 40));
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 40));
             // The detail strip starts collapsed; Detail sets this row's absolute height to fit its
             // text.
-            t.RowStyles.Add(new RowStyle(SizeType.Absolute, 0));
-            t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            t.RowStyles.Add(new RowStyle(SizeType.Percent, 60));
-            t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 0));
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 60));
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             edit = Look.Button("Редактирай", async (s, e) => await Edit(Selected()));
             showFile = Look.Button("Покажи файла", (s, e) => ShowFile());
             pause = Look.Button(StartText, (s, e) => Pause());
@@ -127,7 +127,7 @@ namespace JalnoZo {
             tips.SetToolTip(edit, "Сменя папката, токена или наименованието на избраната папка");
             tips.SetToolTip(open, "Отваря избраната папка в Windows");
             tips.SetToolTip(remove, "Маха избраната папка от списъка. Файловете в нея остават");
-            t.Controls.Add(Bar(addBtn, edit, pause, open, remove, last));
+            layout.Controls.Add(Bar(addBtn, edit, pause, open, remove, last));
             // Builds three state marks: index 0 is normal, 1 is drawn with Mark's first flag set
             // and 2 with its second, matching the 0/1/2 that Refill chooses for normal, red and
             // paused rows.
@@ -140,7 +140,7 @@ namespace JalnoZo {
             folders.StateImageList = states;
             // The image list's height sets the row height of the folder list.
             folders.SmallImageList = new ImageList { ImageSize = Sz(3, 22) };
-            t.Controls.Add(folders);
+            layout.Controls.Add(folders);
             // Opens the "За проверка" subfolder of the selected folder; Detail shows it only while
             // that folder has files to check.
             openCheck = Look.Button("Отвори \"За проверка\"", (s, e) => Open(Selected(), AppInfo.CheckDir));
@@ -152,26 +152,26 @@ namespace JalnoZo {
             info.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             info.Controls.Add(detail, 0, 0);
             info.Controls.Add(openCheck, 1, 0);
-            t.Controls.Add(info);
+            layout.Controls.Add(info);
             FlowLayoutPanel hist = Bar(new Label { Text = "Хронология", AutoSize = true, Margin = Pad(0, 7, 0, 0),
                 Font = new Font(Font, FontStyle.Bold) }, onlyThis, showFile);
             hist.Margin = Pad(0, 10, 0, 4);
-            t.Controls.Add(hist);
+            layout.Controls.Add(hist);
             showFile.Margin = Pad(16, 0, 0, 0);
             showFile.Enabled = false;
             tips.SetToolTip(showFile, "Отваря Windows на файла от избрания ред в хронологията");
             // Enabled only when a history row is selected and its entry names a file.
             history.SelectedIndexChanged += (s, e) => showFile.Enabled = Entry() != null && Entry().File != "";
             onlyThis.CheckedChanged += (s, e) => History(true);
-            t.Controls.Add(history);
+            layout.Controls.Add(history);
             auto = new CheckBox { Text = "Тръгвай с Windows", AutoSize = true, Margin = Pad(0, 5, 12, 0) };
             FlowLayoutPanel bottom = Bar(auto,
                 Look.Button("Отвори дневника", (s, e) => OpenLog()),
                 Look.Button("Диагностика", (s, e) => { using (DiagForm f = new DiagForm(() => Diag.Collect(store, log, api, worker))) f.ShowDialog(this); }),
                 Look.Button("За програмата", (s, e) => About()));
             bottom.Margin = Pad(0, 8, 0, 0);
-            t.Controls.Add(bottom);
-            Controls.Add(t);
+            layout.Controls.Add(bottom);
+            Controls.Add(layout);
             // Fixes the pause button's minimum width at the size of its current, longer start
             // text, so toggling to the stop text does not shift the bar.
             pause.MinimumSize = pause.GetPreferredSize(Size.Empty);
@@ -200,9 +200,9 @@ namespace JalnoZo {
             // If any folder is still sending, every folder is paused; otherwise every folder is
             // started.
             ToolStripItem pauseAll = tm.Items.Add(StopAll, null, (s, e) => {
-                bool check = store.Folders().Any(f => !f.Paused);
-                worker.SetPaused(f => true, check);
-                log.Add("", "", check ? "Изпращането от всички папки е спряно." : "Изпращането от всички папки е стартирано.");
+                bool anySending = store.Folders().Any(f => !f.Paused);
+                worker.SetPaused(f => true, anySending);
+                log.Add("", "", anySending ? "Изпращането от всички папки е спряно." : "Изпращането от всички папки е стартирано.");
             });
             tm.Opening += (s, e) => {
                 List<FolderCfg> all = store.Folders();
@@ -331,19 +331,19 @@ namespace JalnoZo {
             detail.ForeColor = problem ? Red : holdup ? AmberText : Teal;
             detail.BackColor = problem ? Pale : holdup ? AmberPale : Calm;
             info.BackColor = detail.BackColor;
-            bool two = v != null && v.ToCheck > 0;
-            if (openCheck.Visible != two) openCheck.Visible = two;
+            bool hasToCheck = v != null && v.ToCheck > 0;
+            if (openCheck.Visible != hasToCheck) openCheck.Visible = hasToCheck;
             if (detail.Text != text) detail.Text = text;
             // The width left for the text is the folder list's width minus P(30), and minus the
             // button's width, margin and P(10) when the button is shown.
-            int width = folders.Width - P(30) - (two ? openCheck.GetPreferredSize(Size.Empty).Width + openCheck.Margin.Horizontal + P(10) : 0);
+            int width = folders.Width - P(30) - (hasToCheck ? openCheck.GetPreferredSize(Size.Empty).Width + openCheck.Margin.Horizontal + P(10) : 0);
             // Empty text collapses the row to 0. Otherwise, if the wrapped text measures 34 and
             // P(20) is 20, the row becomes 54, unless the button height plus P(12) is larger.
             float height = text == "" ? 0
-                : Math.Max(two ? openCheck.GetPreferredSize(Size.Empty).Height + P(12) : 0,
+                : Math.Max(hasToCheck ? openCheck.GetPreferredSize(Size.Empty).Height + P(12) : 0,
                     TextRenderer.MeasureText(text, detail.Font, new Size(Math.Max(200, width), 0), TextFormatFlags.WordBreak).Height + P(20));
             // Changes under one pixel are ignored, which avoids repeated layout passes.
-            if (Math.Abs(t.RowStyles[2].Height - height) > 1) t.RowStyles[2].Height = height;
+            if (Math.Abs(layout.RowStyles[2].Height - height) > 1) layout.RowStyles[2].Height = height;
         }
         protected override void OnResize(EventArgs e) {
             base.OnResize(e);
