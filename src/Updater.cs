@@ -42,9 +42,9 @@ namespace JalnoZo
         /// BeforeRestart decides whether the new copy is started with /show. The defaults mean: no
         /// window, no dialog open, and nothing to release.
         /// </summary>
-        public System.Func<bool> BeforeRestart = () => false;
-        public System.Func<bool> DialogOpen = () => false;
-        public System.Action ReleaseSingle = () => { };
+        public Func<bool> BeforeRestart = () => false;
+        public Func<bool> DialogOpen = () => false;
+        public Action ReleaseSingle = () => { };
         /// <summary>
         /// This delay, 600,000 ms or 10 minutes, is used when a timed update is put off because a
         /// dialog is open.
@@ -75,7 +75,7 @@ namespace JalnoZo
         }
 
         /// <summary>The first line of version.txt, so a test can check the server without waiting a day.</summary>
-        public static object Probe()
+        public static string Probe()
         {
             // Probe skips the busy flag and all checks. An empty file gives "", because splitting
             // "" yields one empty element.
