@@ -34,8 +34,8 @@ namespace JalnoZo
 			{
 				// In test builds a non-empty JALNOZO_ROOT replaces the root; an unset or
 				// empty variable falls back to LocalApplicationData.
-				var o = BuildInfo.IsTest ? Environment.GetEnvironmentVariable("JALNOZO_ROOT") : null;
-				return !string.IsNullOrEmpty(o) ? o : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+				var root = BuildInfo.IsTest ? Environment.GetEnvironmentVariable("JALNOZO_ROOT") : null;
+				return !string.IsNullOrEmpty(root) ? root : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 			}
 		}
 		public static readonly string Name = BuildInfo.IsTest ? "JalnoZo TEST" : "JalnoZo";
